@@ -26,7 +26,7 @@ namespace MQTT_Client
         {
             // 取得clientId，並訂閱相關topic以收發訊息
             string clientId = "CsharpClientIdSubscribe";
-            string brokerIp = "192.168.255.103";
+            string brokerIp = args.Length > 0 ? args[0] : "192.168.255.103";
             int port = 1883;
             string topic = "IR/Temp/#"; // 訂閱主題
 
@@ -114,7 +114,7 @@ namespace MQTT_Client
                 irdata_int[irdata.Length - 1] = Convert.ToInt16(irdata[irdata.Length - 1]);
 
                 // prepare bitmap folder
-                string filepath = string.Format("{0}\\ThermalImg\\{1}\\", AppDomain.CurrentDomain.BaseDirectory, sMacNo);
+                string filepath = string.Format("{0}{2}ThermalImg{2}{1}{2}", AppDomain.CurrentDomain.BaseDirectory, sMacNo, Path.DirectorySeparatorChar);
                 string imgRoot = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ThermalImg")) + Path.DirectorySeparatorChar;
                 if (!Path.GetFullPath(filepath).StartsWith(imgRoot, StringComparison.OrdinalIgnoreCase))
                 {
