@@ -46,10 +46,13 @@ namespace MQTT_Client.Tests
             Assert.Equal(0, p.ExitCode);
         }
 
-        static string Reading(string macno, string model, int count, string shift = null, string image = null) =>
-            JsonConvert.SerializeObject(new JsonTempData { macno = macno, model = model, irdata = string.Join(",", Enumerable.Range(0, count).Select(i => 200 + i % 37 * 3)), shift = shift, image = image });
+        // tenths of a degree, as a sensor sends them
+        static int[] Tenths(int count) => Enumerable.Range(0, count).Select(i => 200 + i % 37 * 3).ToArray();
 
-        static string Degrees(int count) => string.Join(",", Enumerable.Range(0, count).Select(i => ((200 + i % 37 * 3) / 10.0).ToString("F1")));
+        static string Reading(string macno, string model, int count, string shift = null, string image = null) =>
+            JsonConvert.SerializeObject(new JsonTempData { macno = macno, model = model, irdata = string.Join(",", Tenths(count)), shift = shift, image = image });
+
+        static string Degrees(int count) => string.Join(",", Tenths(count).Select(t => (t / 10.0).ToString("F1")));
 
         static string Row(string macno)
         {
