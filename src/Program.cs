@@ -230,6 +230,9 @@ namespace MQTT_Client
             merge_img.Save(filename, System.Drawing.Imaging.ImageFormat.Bmp);
 
             // dispose
+            merge_gf.Dispose();
+            src_ia.Dispose();
+            des_ia.Dispose();
             irBmp.Dispose();
             cropBmp.Dispose();
             merge_img.Dispose();
@@ -238,8 +241,8 @@ namespace MQTT_Client
         public static void RealImg(byte[] _image_decode, string[] _shift_str, string filename)
         {
             // get source image and shift values
-            MemoryStream stream = new MemoryStream(_image_decode);
-            Bitmap src_img = new Bitmap(stream);
+            using MemoryStream stream = new MemoryStream(_image_decode);
+            using Bitmap src_img = new Bitmap(stream);
             int hShift = int.Parse(_shift_str[0]);
             int vShift = int.Parse(_shift_str[1]);
             
@@ -282,7 +285,7 @@ namespace MQTT_Client
             
             // prepare empty image
             Bitmap new_img = new Bitmap(width, height);
-            Graphics gf = Graphics.FromImage(new_img);
+            using Graphics gf = Graphics.FromImage(new_img);
 
             // draw image with hShift and vShift, interpolation mode specified.
             gf.InterpolationMode = InterpolationMode.HighQualityBicubic;
@@ -354,6 +357,10 @@ namespace MQTT_Client
                 }
             }
 
+            // release the last bitmap; irBmp stays null if this one fails, so no stale image is merged
+            irBmp?.Dispose();
+            irBmp = null;
+
             // create new bitmap
             try
             {
@@ -365,7 +372,7 @@ namespace MQTT_Client
                 // Rotate bitmap and save.
                 bmp.RotateFlip(RotateFlipType.Rotate90FlipNone);
                 bmp.Save(filename);
-                irBmp = bmp; //.Dispose() should be called later in other function
+                irBmp = bmp; //.Dispose() is called later in MergeImg, or here for the next bitmap
             }
             catch (Exception ex)
             {
@@ -375,6 +382,7 @@ namespace MQTT_Client
 
         public static void GetColor(Int16 value, Int16 maximum, Int16 minimum, ref Byte RR, ref Byte GG, ref Byte BB)
         {
+            if (maximum == minimum) maximum++; // a uniform frame has no range; give it one so the scale doesn't divide by zero
             double t1 = 0, t2 = 0, t3 = 0, t4 = 0;
             t1 = minimum + (maximum - minimum) * 0.2121;
             t2 = minimum + (maximum - minimum) * 0.3182;
