@@ -486,17 +486,8 @@ namespace MQTT_Client
             double coor_y = y * in_y / out_y;
 
             // Find out the weight formed by the point and 4x4 points
-            var tmp = GetCubicWeight(coor_x);
-            double[] weightx = tmp.Item1;
-            int[] pointx = tmp.Item2;
-            tmp = GetCubicWeight(coor_y);
-            double[] weighty = tmp.Item1;
-            int[] pointy = tmp.Item2;
-
-            double[] weight_x = weightx;
-            double[] weight_y = weighty;
-            int[] point_x = pointx;
-            int[] point_y = pointy;
+            var (weight_x, point_x) = GetCubicWeight(coor_x);
+            var (weight_y, point_y) = GetCubicWeight(coor_y);
             double result = 0;
             // calculate the result with 4x4
             for (int j = 0; j < 4; j++)
@@ -510,9 +501,7 @@ namespace MQTT_Client
                     target_x = target_x < 0 ? 0 : target_x;
                     target_x = target_x > in_x - 1 ? in_x - 1 : target_x;
                     double temp = data[target_y * in_x + in_x - 1 - target_x];
-                    double temp_wegith_x = weight_x[i];
-                    double temp_wegith_y = weight_y[j];
-                    result += temp * temp_wegith_x * temp_wegith_y;
+                    result += temp * weight_x[i] * weight_y[j];
                 }
             }
             return result;
